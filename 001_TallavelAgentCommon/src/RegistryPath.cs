@@ -44,7 +44,7 @@ namespace Tallavel.Agent.Common
             this.accessMode = accessMode;
         }
 
-        public string ToString()
+        public override string ToString()
         {
             // The hive prints as its numeric value, and userSid is left out.
             return hive + "|" + path + " (" + accessMode + ")";

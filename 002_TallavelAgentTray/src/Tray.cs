@@ -94,6 +94,7 @@ namespace Tallavel.Agent.Tray
         {
             string label = Config.ReadConfigValue("TrayClickLabel");
             string link = Config.ReadConfigValue("TrayClickUrl");
+            _trayClickUri = null;
             if (!String.IsNullOrEmpty(label) && !String.IsNullOrEmpty(link))
             {
                 try

@@ -60,7 +60,7 @@ namespace Tallavel.Agent
                 StopProcess(processName);
 
             // Services are stopped after processes and restarted after the copy and registry
-            // update; the stopped processes are not restarted in Main.
+            // update; the processes are restarted after the services.
             foreach (string serviceName in _serviceNames)
                 ProcessUtil.StopService(serviceName);
 
@@ -79,6 +79,10 @@ namespace Tallavel.Agent
             // restart services
             foreach (string serviceName in _serviceNames)
                 ProcessUtil.StartService(serviceName);
+
+            // restart processes, as the users they ran as
+            foreach (string processName in _processNames)
+                StartProcess(processName);
 
             // The installer is looked for in the temp folder of the account running the updater.
             string tempDir = Path.GetTempPath();

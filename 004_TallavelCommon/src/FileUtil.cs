@@ -5,9 +5,11 @@ using System.Security.Cryptography;
 namespace Tallavel.Common {
   public static class FileUtil {
     public static void Touch( string fullPath ) {
-      // File.Create both creates and truncates, so an existing file is emptied rather than only
-      // having its timestamp changed.
-      File.Create(fullPath).Dispose();
+      // An existing file keeps its content; only its write time changes.
+      if (File.Exists(fullPath))
+        File.SetLastWriteTimeUtc(fullPath, DateTime.UtcNow);
+      else
+        File.Create(fullPath).Dispose();
     }
 
     /// <summary>
@@ -44,9 +46,9 @@ namespace Tallavel.Common {
 
       // If PATH is unset this is null and the Split below throws.
       var paths = Environment.GetEnvironmentVariable("PATH");
-      // Empty segments from doubled or trailing semicolons combine to the bare name and are
+      // Empty segments from doubled or trailing separators combine to the bare name and are
       // checked against the current directory.
-      var paths_split = paths.Split(';');
+      var paths_split = paths.Split(Path.PathSeparator);
 
       foreach (var path in paths_split) {
         string fullPath = Path.Combine(path, exeName);

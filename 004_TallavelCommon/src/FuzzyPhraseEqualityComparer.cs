@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using Tallavel.Agent.Common;
 
 namespace Tallavel.Common {
   /// <summary>

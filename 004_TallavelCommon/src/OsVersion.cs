@@ -45,9 +45,7 @@ namespace Tallavel.Common {
     }
 
     public static bool AtLeast(this OperatingSystem self, OperatingSystem other) {
-      // True when self's version is less than or equal to other's, the opposite of what the name
-      // suggests.
-      return self.Version <= other.Version;
+      return self.Version >= other.Version;
     }
 
     /// <summary>

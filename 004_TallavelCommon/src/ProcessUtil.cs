@@ -10,7 +10,7 @@ using System.ServiceProcess;
 using System.Threading;
 
 using Tallavel.Common;
-using Tallavel.Common.Security;
+using Tallavel.Agent.Common.Security;
 
 namespace Tallavel.Common
 {
@@ -34,7 +34,7 @@ namespace Tallavel.Common
             // "app.exe" and "app" find the same processes.
             foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processName)))
             {
-                var pidentity = SecurityUtil.GetProcessIdentity(p);
+                var pidentity = Util.GetProcessIdentity(p);
                 if (pidentity != null)
                    retval[p] = pidentity;
                 LogUtil.TraceFormat(_log, "soft close of process {0}", p.Id);
@@ -151,7 +151,7 @@ namespace Tallavel.Common
         {
             try
             {
-                Tallavel.Common.Security.SecurityUtil.ExecuteImpersonated(runAs, () =>
+                Util.ExecuteImpersonated(runAs, () =>
                 {
                     var pinfo = new ProcessStartInfo { FileName = processName, WorkingDirectory = workingDirectory };
                     var p = new Process { StartInfo = pinfo };

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Tallavel.Agent.Common;
 
 namespace Tallavel.Common
 {
@@ -346,15 +347,14 @@ namespace Tallavel.Common
     /// </summary>
     public static Dictionary<string, string> MatchMultipleNamed(this IEnumerable<string> self, IEnumerable<Regex> regexes)
     {
-      var number = new Regex(@"\d+");
+      var number = new Regex(@"^\d+$");
 
       var lines = self.ToArray();
       var bag = new Dictionary<string, string>();
 
       foreach (var er in regexes)
       {
-        // Drops numbered groups such as "0" and "1". Any name containing a digit, for example
-        // "ip4", is also dropped.
+        // Drops numbered groups such as "0" and "1"; a name such as "ip4" is kept.
         var ests = er.GetGroupNames().Where(s => !number.IsMatch(s)).ToArray();
         var el = lines.FirstOrDefault(s => er.IsMatch(s));
 

@@ -149,8 +149,8 @@ namespace Tallavel.Common
 
     /// <summary>
     /// Opens with query rights in the requested view and reads a single value into a fixed
-    /// 1024-byte buffer. Returns null when the key cannot be opened, the data is empty, or the size
-    /// came back as exactly 1024.
+    /// 1024-byte buffer. Returns null when the key cannot be opened, the data is empty, or the value
+    /// is larger than the buffer.
     /// </summary>
     private static byte[] GetRegistryKey(UIntPtr hive, string keyName, AccessMode keyAccessModeMode, string propertyName)
     {
@@ -175,9 +175,9 @@ namespace Tallavel.Common
         var bData = new byte[pcbDataLength];
         RegQueryValueEx(regKeyValueSizeHandle, propertyName, 0, ref pcbData, bData, ref pcbDataLength);
 
-        // RegQueryValueEx rewrites pcbDataLength with the value's size. A result of 1024 is
-        // treated as too large, so data of exactly 1024 bytes is also rejected.
-        if (pcbDataLength == 0 || pcbDataLength == 1024)
+        // RegQueryValueEx rewrites pcbDataLength with the value's size. A value larger than the
+        // buffer is not read.
+        if (pcbDataLength == 0 || pcbDataLength > 1024)
         {
           return null;
         }
@@ -364,7 +364,7 @@ namespace Tallavel.Common
             }
             else if (type == RegistryValueKind.Binary)
             {
-              results[valueName] = returnVal.ToString();
+              results[valueName] = BitConverter.ToString(returnVal);
             }
           }
         }

@@ -16,7 +16,7 @@ namespace Tallavel.Common.Net {
     private static string _startCapture  = "start";
     private static string _endCapture    = "end";
     private static Regex _range = new Regex(
-      string.Format(@"(?<{0}>(?:2[0-4]\d|25[0-5]|[01]?\d\d?\.){{3}})(?<{1}>2[0-4]\d|25[0-5]|[01]?\d\d?)-(?<{2}>2[0-4]\d|25[0-5]|[01]?\d\d?)", _prefixCapture, _startCapture, _endCapture)
+      string.Format(@"(?<{0}>(?:(?:2[0-4]\d|25[0-5]|[01]?\d\d?)\.){{3}})(?<{1}>2[0-4]\d|25[0-5]|[01]?\d\d?)-(?<{2}>2[0-4]\d|25[0-5]|[01]?\d\d?)", _prefixCapture, _startCapture, _endCapture)
     );
 
     /// <summary>
