@@ -288,12 +288,12 @@ uint32_t RegOpenKeyEx(uintptr_t key, const wchar16 *sub_key, uint32_t options, i
 {
     char *base = key_folder(key);
     char *sub = utf16_to_utf8(sub_key);
+    for (char *p = sub; *p; p++)
+        *p = *p == '\\' ? '/' : (char)tolower((unsigned char)*p);
     char *path = malloc(strlen(base) + strlen(sub) + 2);
     sprintf(path, "%s/%s", base, sub);
     free(base);
     free(sub);
-    for (char *p = path; *p; p++)
-        *p = *p == '\\' ? '/' : (char)tolower((unsigned char)*p);
     for (size_t n = strlen(path); n > 1 && path[n - 1] == '/'; n--)
         path[n - 1] = 0;
 

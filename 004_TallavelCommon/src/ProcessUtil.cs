@@ -96,13 +96,15 @@ namespace Tallavel.Common
             }
 
             LogUtil.TraceFormat(_log, "soft close of process {0}", p.Id);
+            // The name is read first: a process that has exited has none.
+            var name = p.ProcessName;
             var resp = p.CloseMainWindow();
             if (!resp)
             {
                 LogUtil.TraceFormat(_log, "hard kill of process {0}", p.Id);
                 p.Kill();
             }
-            _log.DebugFormat("stopped process {0} (Id {1})", p.ProcessName, p.Id);
+            _log.DebugFormat("stopped process {0} (Id {1})", name, p.Id);
             retval.Add(p);
 
             return p;
