@@ -73,7 +73,6 @@ namespace Tallavel.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            Process.Start("chmod", "+x \"" + Path.Combine(copy, "Tallavel Agent App") + "\"").WaitForExit();
             return copy;
         }
 
@@ -101,6 +100,34 @@ namespace Tallavel.Tests
             for (var i = 0; i < 150 && !condition(); i++)
                 System.Threading.Thread.Sleep(100);
             Assert.True(condition());
+        }
+
+        /// <summary>
+        /// A blank square icon of the given size.
+        /// </summary>
+        protected static void WriteIcon(string path, int size)
+        {
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                var maskRow = (size + 31) / 32 * 4;
+                var imageSize = 40 + size * size * 4 + maskRow * size;
+                writer.Write(new short[] { 0, 1, 1 }.SelectMany(BitConverter.GetBytes).ToArray());
+                writer.Write(new byte[] { (byte)size, (byte)size, 0, 0 });
+                writer.Write((short)1); writer.Write((short)32); writer.Write(imageSize); writer.Write(22);
+                writer.Write(40); writer.Write(size); writer.Write(size * 2); writer.Write((short)1); writer.Write((short)32);
+                writer.Write(new byte[24]);
+                writer.Write(Enumerable.Repeat((byte)0xFF, size * size * 4).ToArray());
+                writer.Write(new byte[maskRow * size]);
+            }
+        }
+
+        protected static void KillTrays()
+        {
+            foreach (var tray in Process.GetProcessesByName("Tallavel Agent App"))
+            {
+                tray.Kill();
+                tray.WaitForExit(5000);
+            }
         }
 
         protected static ILog TraceLog(out MemoryAppender memory)
