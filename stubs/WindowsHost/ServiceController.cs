@@ -26,11 +26,6 @@ namespace System.ServiceProcess
             get { return Environment.GetEnvironmentVariable("WINHOST_SERVICES") ?? Path.Combine(Path.GetTempPath(), "winhost-services"); }
         }
 
-        public string ServiceName
-        {
-            get { return Path.GetFileName(RecordPath); }
-        }
-
         public string DisplayName
         {
             get { return ReadRecord(RecordPath)["DisplayName"]; }
