@@ -106,10 +106,14 @@ namespace Tallavel.Tests
 
             ProcessUtil.StartService("AgentCommonTest");
             Assert.Equal(ServiceControllerStatus.Running, service.Status);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             ProcessUtil.StopService("AgentCommonTest");
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), "StopService waited although the service had stopped");
+            service.Refresh();
             Assert.Equal(ServiceControllerStatus.Stopped, service.Status);
             ProcessUtil.StopService("AgentCommonTest");
             ProcessUtil.StartService("AgentCommonTest");
+            service.Refresh();
             Assert.Equal(ServiceControllerStatus.Running, service.Status);
         }
 
@@ -143,6 +147,7 @@ namespace Tallavel.Tests
             Assert.True(line.IsMatch("MTU"));
             Assert.Equal(1500, line.NamedCaptureValueAs<int?>(@"mtu (?<mtu>\d+)", "mtu"));
             Assert.Null(line.NamedCaptureValueAs<int?>(@"mtu (?<mtu>\d+)", "speed"));
+            Assert.Null("eth0".NamedCaptureValueAs<int?>(@"eth\d( mtu (?<mtu>\d+))?", "mtu"));
             Assert.Equal("10.0.0.5", line.FirstCaptureValue(@"(\d+\.\d+\.\d+\.\d+)"));
             Assert.Equal("eth0", line.NamedCaptureValues(new Regex(@"(?<dev>\w+): (?<ip>\S+)"))["dev"]);
             Assert.Null("none".NamedCaptureValues(new Regex(@"(?<digit>\d)")));

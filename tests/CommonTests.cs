@@ -84,7 +84,8 @@ namespace Tallavel.Tests
         {
             Assert.Equal(new[] { "10.200.0.1", "10.200.0.2", "10.200.0.3" }, NetworkUtil.GetAddresses("10.200.0.1-3").Select(a => a.ToString()));
             Assert.Equal(new[] { "250.1.1.1", "250.1.1.2" }, NetworkUtil.GetAddresses("250.1.1.1-2").Select(a => a.ToString()));
-            Assert.Equal(new[] { "192.168.0.0", "192.168.0.1", "192.168.0.2" }, NetworkUtil.GetAddresses("192.168.0.0/30").Select(a => a.ToString()));
+            Assert.Equal(new[] { "192.168.0.4", "192.168.0.5", "192.168.0.6", "192.168.0.7" }, NetworkUtil.GetAddresses("192.168.0.5/30").Select(a => a.ToString()));
+            Assert.Equal("10.0.0.1", NetworkUtil.GetAddresses("10.0.0.1/32").Single().ToString());
             Assert.Equal("192.168.0.9", NetworkUtil.GetAddresses("192.168.0.9").Single().ToString());
             Assert.Throws<ArgumentException>(() => NetworkUtil.GetAddresses("192.168.0.5-5"));
             Assert.Throws<ArgumentException>(() => NetworkUtil.GetAddresses("192.168.0-5"));
@@ -100,6 +101,7 @@ namespace Tallavel.Tests
             Assert.False(NetworkUtil.IsLocalHost("192.0.2.1"));
 
             Assert.Equal(MacAddress.Parse("00:1A:2b:3c:4d:5e"), MacAddress.Parse("001a2B3C4D5E"));
+            Assert.Single(new[] { MacAddress.Parse("00:1A:2b:3c:4d:5e"), MacAddress.Parse("001a2B3C4D5E") }.Distinct());
             Assert.Equal("00:1A:2b:3c:4d:5e", MacAddress.Parse("00-1A-2b-3c-4d-5e").ToString());
             Assert.True(MacAddress.BroadcastAddress.EqualsAddress("ff-ff-ff-ff-ff-ff"));
             Assert.True(MacAddress.IsNotEmptyOrInvalid("00:1a:2b:3c:4d:5e"));
@@ -159,10 +161,13 @@ namespace Tallavel.Tests
             RegisterService("CommonTest", "Common Test", "Auto", "Running");
             var service = new ServiceController("Common Test");
 
-            ProcessUtil.StopService("CommonTest", 0);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            ProcessUtil.StopService("CommonTest", 5);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(3), "StopService waited although the service had stopped");
             Assert.Equal(ServiceControllerStatus.Stopped, service.Status);
             ProcessUtil.StartService("CommonTest");
             ProcessUtil.StartService("CommonTest");
+            service.Refresh();
             Assert.Equal(ServiceControllerStatus.Running, service.Status);
         }
 
@@ -209,6 +214,7 @@ namespace Tallavel.Tests
             const string line = "eth0: 10.0.0.5 mtu 1500";
             Assert.Equal("eth0 10.0.0.5 mtu 1500", line.Strip(":"));
             Assert.Equal(1500, line.NamedCaptureValueAs<int?>(@"mtu (?<mtu>\d+)", "mtu"));
+            Assert.Null("eth0".NamedCaptureValueAs<int?>(@"eth\d( mtu (?<mtu>\d+))?", "mtu"));
             Assert.Equal(10, line.FirstCaptureValueAs<int>(@": (\d+)"));
             Assert.Equal(new[] { "eth0", "1500" }, line.CaptureValues(@"^(\w+).* (\d+)$"));
             Assert.Equal("10.0.0.5", line.NamedCaptureValues(@"(?<IP>\d+\.\d+\.\d+\.\d+)")["IP"]);
@@ -221,11 +227,14 @@ namespace Tallavel.Tests
             SetRegistryValue(key + @"\Child", "Name", "child");
             SetRegistryValue(key, "Name", "Tallavel Agent");
             SetRegistryValue(key, "Count", 7);
+            SetRegistryValue(key, "Port", "443");
             SetRegistryValue(key, "Bytes", new byte[] { 1, 2, 255 });
             SetRegistryValue(key, "Exact", new byte[1024]);
             SetRegistryValue(key, "Large", new byte[1025]);
 
             Assert.Equal("Tallavel Agent\0", Encoding.Unicode.GetString(RegistryUtil.GetRegistryKey64(key, "Name")));
+            Assert.Equal("Tallavel Agent", RegistryUtil.GetRegistryKey32<string>(key, "Name"));
+            Assert.Equal(443, RegistryUtil.GetRegistryKey64<int>(key, "Port"));
             Assert.Equal(1024, RegistryUtil.GetRegistryKey32(key, "Exact").Length);
             Assert.Null(RegistryUtil.GetRegistryKey32(key, "Large"));
             Assert.Null(RegistryUtil.GetRegistryKey32(key + @"\Missing", "Name"));

@@ -33,6 +33,7 @@ namespace Tallavel.Agent.Common
             {
                 if (fs1 != null) fs1.Close();
                 if (fs2 != null) fs2.Close();
+                md5.Dispose();
             }
         }
     }

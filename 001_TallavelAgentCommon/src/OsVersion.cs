@@ -29,6 +29,10 @@ namespace Tallavel.Agent.Common
             return self.Version.CompareTo(other.Version) >= 0;
         }
 
+        /// <summary>
+        /// Call it as OsVersion.Equals(a, b): for a.Equals(b) C# always picks the instance
+        /// object.Equals, which compares references.
+        /// </summary>
         public static bool Equals(this OperatingSystem self, OperatingSystem other)
         {
             // Only major and minor are compared: 6.1.7600 equals 6.1.7601.

@@ -25,7 +25,7 @@ namespace Tallavel.Agent.Common
             foreach (var proc in Process.GetProcessesByName(processName))
             {
                 // Identities are kept so the caller can restart each process as its former user.
-                // Processes with no identity are left out of the result.
+                // Processes with no identity are left out of the result and released here.
                 var identity = Util.GetProcessIdentity(proc);
                 if (identity != null)
                 {
@@ -50,6 +50,7 @@ namespace Tallavel.Agent.Common
                 else
                 {
                     _log.DebugFormat("stopped process {0} (Id {1})", processName, proc.Id);
+                    proc.Dispose();
                 }
             }
 
@@ -62,8 +63,8 @@ namespace Tallavel.Agent.Common
             try
             {
                 var start = new ProcessStartInfo {FileName = processName, WorkingDirectory = workingDirectory};
-                var proc = new Process {StartInfo = start};
-                proc.Start();
+                using (var proc = new Process {StartInfo = start})
+                    proc.Start();
                 _log.DebugFormat("started process {0}", processName);
             }
             catch (Exception ex)
@@ -81,8 +82,8 @@ namespace Tallavel.Agent.Common
                 Util.ExecuteImpersonated(runAs, () =>
                 {
                     var start = new ProcessStartInfo { FileName = processName, WorkingDirectory = workingDirectory };
-                    var proc = new Process { StartInfo = start };
-                    proc.Start();
+                    using (var proc = new Process { StartInfo = start })
+                        proc.Start();
                     _log.DebugFormat("started process {0} as {1}", processName, runAs.Name);
                 });
             }
@@ -100,20 +101,25 @@ namespace Tallavel.Agent.Common
         public static void StopService(string serviceName, int sleepSeconds)
         {
             _log.DebugFormat("attempting to stop service {0}", serviceName);
-            var controller = new ServiceController(serviceName);
-            if (controller.Status != ServiceControllerStatus.Stopped)
+            using (var controller = new ServiceController(serviceName))
             {
-                controller.Stop();
-
-                // Polls once a second, up to sleepSeconds times. Zero skips the wait.
-                for (int i = 0; (controller.Status != ServiceControllerStatus.Stopped) && (i < sleepSeconds); i++)
-                {
-                    Thread.Sleep(1000);
-                }
-
                 if (controller.Status != ServiceControllerStatus.Stopped)
                 {
-                    _log.ErrorFormat("failed to stop service {0} in {1} seconds", serviceName, sleepSeconds);
+                    controller.Stop();
+                    // Status is kept from its first read until Refresh.
+                    controller.Refresh();
+
+                    // Polls once a second, up to sleepSeconds times. Zero skips the wait.
+                    for (int i = 0; (controller.Status != ServiceControllerStatus.Stopped) && (i < sleepSeconds); i++)
+                    {
+                        Thread.Sleep(1000);
+                        controller.Refresh();
+                    }
+
+                    if (controller.Status != ServiceControllerStatus.Stopped)
+                    {
+                        _log.ErrorFormat("failed to stop service {0} in {1} seconds", serviceName, sleepSeconds);
+                    }
                 }
             }
 
@@ -123,16 +129,18 @@ namespace Tallavel.Agent.Common
         public static void StartService(string serviceName)
         {
             _log.DebugFormat("attempting to start service {0}", serviceName);
-            var controller = new ServiceController(serviceName);
-            // Only a stopped service is started. A starting, pending or running one is left alone.
-            if (controller.Status != ServiceControllerStatus.Stopped)
+            using (var controller = new ServiceController(serviceName))
             {
-                _log.ErrorFormat("service {0} is not in a stopped state!", serviceName);
-                return;
-            }
+                // Only a stopped service is started. A starting, pending or running one is left alone.
+                if (controller.Status != ServiceControllerStatus.Stopped)
+                {
+                    _log.ErrorFormat("service {0} is not in a stopped state!", serviceName);
+                    return;
+                }
 
-            // This does not wait for the service to reach Running.
-            controller.Start();
+                // This does not wait for the service to reach Running.
+                controller.Start();
+            }
 
             _log.DebugFormat("restarted service {0}", serviceName);
         }

@@ -96,9 +96,8 @@ namespace Tallavel.Agent.Common
 
                     foreach (var subkeyName in prodKey.GetSubKeyNames())
                     {
-                        // The subkey is opened for writing. If that throws, the catch below
-                        // returns null.
-                        using (var subkey = prodKey.OpenSubKey(subkeyName, true))
+                        // The subkey is opened read-only: ProductName is only read.
+                        using (var subkey = prodKey.OpenSubKey(subkeyName))
                         {
                             if (subkey == null)
                                 continue;

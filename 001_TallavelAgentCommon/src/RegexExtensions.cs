@@ -209,11 +209,11 @@ namespace Tallavel.Agent.Common
         
         private static object ChangeTypeIncludingNullable(object value, Type targetType)
         {
-            // Convert.ChangeType cannot target Nullable<T>, so the underlying type is used. Group
-            // values are never null, so "" still fails for int?.
+            // Convert.ChangeType cannot target Nullable<T>, so the underlying type is used. A group
+            // that took no part in the match has the value "", which gives null as well.
             if (targetType.IsGenericType && targetType.GetGenericTypeDefinition() == Types.Nullable)
             {
-                if (value == null) {
+                if (value == null || Equals(value, string.Empty)) {
                     return null;
                 }
 

@@ -33,6 +33,7 @@ namespace Tallavel.Common {
         // Either OpenRead may throw, so each stream is closed only if it was actually opened.
         if (firstStream != null) firstStream.Close();
         if (secondStream != null) secondStream.Close();
+        md5.Dispose();
       }
     }
 
@@ -51,7 +52,8 @@ namespace Tallavel.Common {
       var paths_split = paths.Split(Path.PathSeparator);
 
       foreach (var path in paths_split) {
-        string fullPath = Path.Combine(path, exeName);
+        // A folder with spaces may stand in quotes.
+        string fullPath = Path.Combine(path.Trim('"'), exeName);
         if (File.Exists(fullPath))
           return new FileInfo(fullPath);
       }

@@ -24,7 +24,7 @@ namespace Tallavel.Common
 
         /// <summary>
         /// Returns only processes whose identity could be read; processes without one are still
-        /// stopped but left out of the map.
+        /// stopped but left out of the map, and released.
         /// </summary>
         public static Dictionary<Process, WindowsIdentity> StopProcessWithIdentity(string processName)
         {
@@ -49,7 +49,10 @@ namespace Tallavel.Common
                 if (pidentity != null )
                    _log.DebugFormat("stopped process {0} (Id {1}, User {2})", processName, p.Id, pidentity.Name);
                 else
+                {
                    _log.DebugFormat("stopped process {0} (Id {1})", processName, p.Id);
+                   p.Dispose();
+                }
             }
             return retval;
         }
@@ -156,8 +159,8 @@ namespace Tallavel.Common
                 Util.ExecuteImpersonated(runAs, () =>
                 {
                     var pinfo = new ProcessStartInfo { FileName = processName, WorkingDirectory = workingDirectory };
-                    var p = new Process { StartInfo = pinfo };
-                    p.Start();
+                    using (var p = new Process { StartInfo = pinfo })
+                        p.Start();
                     _log.DebugFormat("started process {0} as {1}", processName, runAs.Name);
                 });
             }
@@ -178,16 +181,23 @@ namespace Tallavel.Common
         public static void StopService(string serviceName, int sleepSeconds)
         {
             _log.DebugFormat("attempting to stop service {0}", serviceName);
-            var service = new ServiceController(serviceName);
-            if (service.Status != ServiceControllerStatus.Stopped)
+            using (var service = new ServiceController(serviceName))
             {
-                service.Stop();
-                // wait up to sleepSeconds for the service to stop
-                for (int i = 0; service.Status != ServiceControllerStatus.Stopped && i < sleepSeconds; i++)
-                    Thread.Sleep(1000);
                 if (service.Status != ServiceControllerStatus.Stopped)
                 {
-                    _log.ErrorFormat("failed to stop service {0} in {1} seconds", serviceName, sleepSeconds);
+                    service.Stop();
+                    // Status is kept from its first read until Refresh.
+                    service.Refresh();
+                    // wait up to sleepSeconds for the service to stop
+                    for (int i = 0; service.Status != ServiceControllerStatus.Stopped && i < sleepSeconds; i++)
+                    {
+                        Thread.Sleep(1000);
+                        service.Refresh();
+                    }
+                    if (service.Status != ServiceControllerStatus.Stopped)
+                    {
+                        _log.ErrorFormat("failed to stop service {0} in {1} seconds", serviceName, sleepSeconds);
+                    }
                 }
             }
             // This is logged even when the stop timed out.
@@ -196,15 +206,17 @@ namespace Tallavel.Common
         public static void StartService(string serviceName)
         {
             _log.DebugFormat("attempting to start service {0}", serviceName);
-            var service = new ServiceController(serviceName);
-            // Refuses to start unless fully Stopped, so a service still in StopPending is not
-            // started.
-            if (service.Status != ServiceControllerStatus.Stopped)
+            using (var service = new ServiceController(serviceName))
             {
-                _log.ErrorFormat("service {0} is not in a stopped state!", serviceName);
-                return;
+                // Refuses to start unless fully Stopped, so a service still in StopPending is not
+                // started.
+                if (service.Status != ServiceControllerStatus.Stopped)
+                {
+                    _log.ErrorFormat("service {0} is not in a stopped state!", serviceName);
+                    return;
+                }
+                service.Start();
             }
-            service.Start();
             _log.DebugFormat("restarted service {0}", serviceName);
         }
         public static Process FindProcess(int pid)
@@ -233,7 +245,9 @@ namespace Tallavel.Common
                                          EscapeWql(exeName), EscapeWql(commandLine));
             var searcher = new ManagementObjectSearcher(wmiQuery);
             var pidlist = new List<int>();
-            foreach (var mo in searcher.Get())
+            using (searcher)
+            using (var found = searcher.Get())
+            foreach (var mo in found)
             {
                pidlist.Add(Convert.ToInt32(mo["ProcessId"]));
             }

@@ -110,9 +110,8 @@ namespace Tallavel.Common
                     }
                     foreach (var subKeyName in key.GetSubKeyNames())
                     {
-                        // Opened writable, so a subkey that cannot be opened for writing may throw
-                        // and end the whole search through the catch below.
-                        using (var subKey = key.OpenSubKey(subKeyName, true))
+                        // Opened read-only: ProductName is only read.
+                        using (var subKey = key.OpenSubKey(subKeyName))
                         {
                             if (subKey == null) continue;
                             if (displayName == (string)subKey.GetValue("ProductName"))

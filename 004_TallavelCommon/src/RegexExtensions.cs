@@ -396,14 +396,14 @@ namespace Tallavel.Common
     }
 
     /// <summary>
-    /// Convert.ChangeType cannot target Nullable&lt;T&gt; directly. A null value yields null, and
-    /// anything else is converted to the underlying type.
+    /// Convert.ChangeType cannot target Nullable&lt;T&gt; directly. A null value, or the "" of a group
+    /// that took no part in the match, yields null, and anything else is converted to the underlying type.
     /// </summary>
     private static object ChangeTypeIncludingNullable(object value, Type targetType)
     {
       if (targetType.IsGenericType && (targetType.GetGenericTypeDefinition() == Types.Nullable))
       {
-        if (value == null)
+        if (value == null || Equals(value, string.Empty))
         {
           return null;
         }

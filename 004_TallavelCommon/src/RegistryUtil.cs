@@ -117,9 +117,10 @@ namespace Tallavel.Common
 
     public static T GetRegistryKey32<T>(UIntPtr hive, string keyName, string propertyName)
     {
-      // Convert.ChangeType has to convert the raw byte[] to T, so this only works for a T that the
-      // array can convert to, such as object.
-      return (T) Convert.ChangeType(GetRegistryKey(hive, keyName, AccessMode.Wow64Key32, propertyName), typeof(T));
+      // The data is read as REG_SZ text and converted to T, such as string or int; the byte[]
+      // overload gives the raw data.
+      var data = GetRegistryKey(hive, keyName, AccessMode.Wow64Key32, propertyName);
+      return (T) Convert.ChangeType(data == null ? null : GetString(data).TrimEnd('\0'), typeof(T));
     }
 
     public static byte[] GetRegistryKey32(UIntPtr hive, string keyName, string propertyName)
@@ -139,7 +140,8 @@ namespace Tallavel.Common
 
     public static T GetRegistryKey64<T>(UIntPtr hive, string keyName, string propertyName)
     {
-      return (T) Convert.ChangeType(GetRegistryKey(hive, keyName, AccessMode.Wow64Key64, propertyName), typeof(T));
+      var data = GetRegistryKey(hive, keyName, AccessMode.Wow64Key64, propertyName);
+      return (T) Convert.ChangeType(data == null ? null : GetString(data).TrimEnd('\0'), typeof(T));
     }
 
     public static byte[] GetRegistryKey64(UIntPtr hive, string keyName, string propertyName)

@@ -18,7 +18,14 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Query = new Regex(@"^\s*select\s+.+?\s+from\s+(?<class>\w+)(?:\s+where\s+(?<where>.*?))?\s*$",
                                                          RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -30,7 +37,11 @@ namespace System.Management
             _query = queryString;
         }
 
-        public IEnumerable<ManagementBaseObject> Get()
+        public void Dispose()
+        {
+        }
+
+        public ManagementObjectCollection Get()
         {
             var query = Query.Match(_query);
             if (!query.Success)
@@ -45,7 +56,9 @@ namespace System.Management
             if (objects == null)
                 throw new ArgumentException("Invalid class: " + query.Groups["class"].Value);
 
-            return objects.Where(o => conditions.All(c => String.Equals(Convert.ToString(o[c.Name]), c.Value, StringComparison.OrdinalIgnoreCase))).ToList();
+            var found = new ManagementObjectCollection();
+            found.AddRange(objects.Where(o => conditions.All(c => String.Equals(Convert.ToString(o[c.Name]), c.Value, StringComparison.OrdinalIgnoreCase))));
+            return found;
         }
 
         private static IEnumerable<ManagementBaseObject> Services()

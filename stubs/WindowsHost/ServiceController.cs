@@ -2,6 +2,7 @@
 // Each service is a record: a file named after the service in the folder that WINHOST_SERVICES names
 // (default <temp>/winhost-services), with key=value lines DisplayName, StartMode (Auto, Manual or Disabled),
 // State (Stopped, Running, ...) and Commands (the custom commands the service received, in order).
+// As on Windows, a controller reads Status once and keeps it until Refresh.
 namespace System.ServiceProcess
 {
     using System.Collections.Generic;
@@ -12,9 +13,10 @@ namespace System.ServiceProcess
 
     public enum ServiceStartMode { Boot, System, Automatic, Manual, Disabled }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string _name;
+        private ServiceControllerStatus? _status;
 
         public ServiceController(string name)
         {
@@ -33,13 +35,31 @@ namespace System.ServiceProcess
 
         public ServiceControllerStatus Status
         {
-            get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ReadRecord(RecordPath)["State"]); }
+            get
+            {
+                if (_status == null)
+                    _status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ReadRecord(RecordPath)["State"]);
+                return _status.Value;
+            }
         }
 
-        /// <summary>
-        /// Status is read from the record each time, so there is nothing to refresh.
-        /// </summary>
         public void Refresh()
+        {
+            _status = null;
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            var end = DateTime.UtcNow + timeout;
+            for (Refresh(); Status != desiredStatus; Refresh())
+            {
+                if (DateTime.UtcNow > end)
+                    throw new TimeoutException(String.Format("Service {0} did not reach {1} in time.", _name, desiredStatus));
+                Threading.Thread.Sleep(250);
+            }
+        }
+
+        public void Dispose()
         {
         }
 

@@ -44,11 +44,9 @@ namespace Tallavel.Common.Net {
     /// Compare self to object.
     /// </summary>
     public override bool Equals(object obj) {
-      if (obj == null)
+      if (!(obj is IpNetwork))
         return false;
 
-      // A non-IpNetwork argument makes this cast throw InvalidCastException instead of returning
-      // false.
       var addr = (IpNetwork)obj;
       // If this address is null but the other is not, IpAddress.Equals throws a
       // NullReferenceException.
@@ -111,14 +109,13 @@ namespace Tallavel.Common.Net {
         if (IpAddress == null)
           throw new ArgumentException("can't get subnet for null IpAddress");
 
-        // The 32-bit mask for the prefix, for example /24 gives 0xFFFFFF00. At /0 the shift count
-        // is 32, which C# reduces to 0, so the mask becomes all ones instead of zero.
-        long mask = (uint)(uint.MaxValue >> DefaultNetworkLength - _maskLength << (DefaultNetworkLength - _maskLength));
+        // The 32-bit mask for the prefix, for example /24 gives 0xFFFFFF00 and /0 gives zero; the
+        // shifts are done on a long, since a uint shift by 32 would shift by 0.
+        long mask = (uint)((long)uint.MaxValue >> DefaultNetworkLength - _maskLength << (DefaultNetworkLength - _maskLength));
         long test = IpAddress.ToComparable() & mask;
 
-        // A zero network address returns the original address instead of 0.0.0.0.
         return (test == 0)
-          ? IpAddress
+          ? IPAddress.Any
           : new IPAddress(test.ReverseIpAddressLong());
       }
     }
@@ -169,14 +166,13 @@ namespace Tallavel.Common.Net {
     }
 
     public IEnumerable<IPAddress> GetAddresses() {
-      // For /24 this is 2^8 - 1 = 255. An IPv6 address or a prefix below /2 overflows the Int32
+      // For /24 this is 2^8 = 256. An IPv6 address or a prefix below /2 overflows the Int32
       // cast.
-      var total = (Int32)Math.Pow(2, MaximumBitmaskLength - MaskLength) - 1;
-      var current = _ipAddress;
+      var total = (Int32)Math.Pow(2, MaximumBitmaskLength - MaskLength);
+      var current = Network;
       for (var i = 0; i < total; i++) {
-        // Offsets count from the stored address, not from the network address, and run from 0 to
-        // total - 1.
-        current = _ipAddress.GenerateIpAddressAtOffset(i);
+        // Offsets count from the network address and run from 0 to total - 1.
+        current = Network.GenerateIpAddressAtOffset(i);
 
         yield return current;
       }

@@ -52,7 +52,8 @@ namespace Tallavel.Common.Net {
         }
 
         public override int GetHashCode() {
-            return Address.GetHashCode();
+            // Case is ignored, as in Equals.
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(Address);
         }
 
         public bool EqualsAddress(string address) {
