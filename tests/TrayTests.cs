@@ -82,13 +82,18 @@ namespace Tallavel.Tests
             try
             {
                 var tray = StartTray();
+                tray.Show();
                 var icon = Field<NotifyIcon>(tray, "agentIcon");
                 Assert.Equal(24, icon.Icon.Width);
 
                 WriteIcon(custom, 32);
                 File.SetLastWriteTimeUtc(custom, DateTime.UtcNow.AddMinutes(1));
                 Field<System.Threading.Timer>(tray, "_iconTimer").Change(TimeSpan.Zero, TimeSpan.FromMinutes(5));
-                WaitFor(() => icon.Icon.Width == 32);
+                WaitFor(() =>
+                {
+                    Application.DoEvents();
+                    return icon.Icon.Width == 32;
+                });
             }
             finally
             {
@@ -135,6 +140,9 @@ namespace Tallavel.Tests
             RegisterService("TallavelAgent", "Tallavel Agent", "Disabled", "Stopped");
             Assert.Equal(new[] { false, false, false }, ServiceItemsEnabled(tray));
             Assert.Equal("Disabled", Item(tray, "itemStatus").Text);
+            RegisterService("TallavelAgent", "Tallavel Agent", "Auto", "Running");
+            Assert.Equal(new[] { false, true, true }, ServiceItemsEnabled(tray));
+            Assert.Equal("Status: Running", Item(tray, "itemStatus").Text);
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace Tallavel.Agent.Tray
                 try
                 {
                     openHelpDeskToolStripMenuItem.Text = label;
-                    _trayClickUri = System.Text.RegularExpressions.Regex.IsMatch(link, "http", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ? new Uri(link) : new Uri(String.Format("http://{0}", link));
+                    _trayClickUri = System.Text.RegularExpressions.Regex.IsMatch(link, "^https?://", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ? new Uri(link) : new Uri(String.Format("http://{0}", link));
                 }
                 catch (System.FormatException)
                 {
@@ -171,10 +171,15 @@ namespace Tallavel.Agent.Tray
                                     _log.DebugFormat("agent icon has been updated at {0}",
                                                      lastMod);
 
-                                    agentIcon.ContextMenuStrip = contextMenu;
-                                    agentIcon.Icon = new System.Drawing.Icon(updatedIcon.FullName);
-                                    agentIcon.Visible = true;
-                                    contextMenu.Refresh();
+                                    // The timer runs on a pool thread; the icon and menu are changed
+                                    // on the UI thread.
+                                    Invoke((MethodInvoker)(() =>
+                                    {
+                                        agentIcon.ContextMenuStrip = contextMenu;
+                                        agentIcon.Icon = new System.Drawing.Icon(updatedIcon.FullName);
+                                        agentIcon.Visible = true;
+                                        contextMenu.Refresh();
+                                    }));
                                 }
                                 else
                                 {
@@ -288,6 +293,7 @@ namespace Tallavel.Agent.Tray
             {
 
                 Service.Refresh();
+                itemStatus.Text = String.Format(Strings.ServiceStatus, Service.Status);
 
                 // The WMI lookup matches the literal display name, not the ServiceName resource,
                 // and takes priority over the run state.
@@ -350,9 +356,9 @@ namespace Tallavel.Agent.Tray
                 if (Service.Status == System.ServiceProcess.ServiceControllerStatus.Running)
                 {
                     Service.Stop();
-                    // Stop returns without waiting for Stopped. The fixed two-second pause gives
-                    // it time, and a Start that still fails falls into the catch below.
-                    System.Threading.Thread.Sleep(2 * 1000);
+                    // Stop returns without waiting for Stopped. A service not stopped within ten
+                    // seconds falls into the catch below.
+                    Service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                 }
 
                 Service.Start();
