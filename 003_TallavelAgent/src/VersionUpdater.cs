@@ -64,25 +64,30 @@ namespace Tallavel.Agent
             foreach (string serviceName in _serviceNames)
                 ProcessUtil.StopService(serviceName);
 
-            // perform the upgrade
-            Upgrade();
-
-            // If a new version was found, update the registry
-            if (_newVersion != null)
+            try
             {
-                // Both registry updates run only when a versioned file was copied; otherwise
-                // installed entries keep the old version.
-                UpdateVersionInRegistry("Tallavel Agent", _newVersion);
-                UpdateWin32ProductInRegistry("Tallavel Agent", _newVersion);
+                // perform the upgrade
+                Upgrade();
+
+                // If a new version was found, update the registry
+                if (_newVersion != null)
+                {
+                    // Both registry updates run only when a versioned file was copied; otherwise
+                    // installed entries keep the old version.
+                    UpdateVersionInRegistry("Tallavel Agent", _newVersion);
+                    UpdateWin32ProductInRegistry("Tallavel Agent", _newVersion);
+                }
             }
+            finally
+            {
+                // restart services, also when the upgrade failed
+                foreach (string serviceName in _serviceNames)
+                    ProcessUtil.StartService(serviceName);
 
-            // restart services
-            foreach (string serviceName in _serviceNames)
-                ProcessUtil.StartService(serviceName);
-
-            // restart processes, as the users they ran as
-            foreach (string processName in _processNames)
-                StartProcess(processName);
+                // restart processes, as the users they ran as
+                foreach (string processName in _processNames)
+                    StartProcess(processName);
+            }
 
             // The installer is looked for in the temp folder of the account running the updater.
             string tempDir = Path.GetTempPath();
@@ -175,7 +180,7 @@ namespace Tallavel.Agent
             {
                 _log.DebugFormat("Deleting extracted directory {0}", extractedDir);
                 // Only IOException is swallowed; other failures, such as access denied, escape
-                // Upgrade and stop Main before the registry and service steps.
+                // Upgrade and skip the registry step; Main still restarts the services.
                 Directory.Delete(extractedDir.FullName, true);
                 _log.DebugFormat("Deleting directory {0}", _upgradeDir.FullName);
                 Directory.Delete(_upgradeDir.FullName, true);
