@@ -36,8 +36,7 @@ namespace Tallavel.Agent.Common
                 // CloseMainWindow returns false when there is no main window, and then the process
                 // is killed. A true result does not wait for exit, so the process may still be
                 // running on return.
-                var success = proc.CloseMainWindow();
-                if (!success)
+                if (!proc.CloseMainWindow())
                 {
                     _log.TraceFormat("hard kill of process {0}", proc.Id);
                     proc.Kill();

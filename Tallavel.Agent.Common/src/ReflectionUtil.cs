@@ -13,28 +13,26 @@ namespace Tallavel.Agent.Common
         /// </summary>
         public static IEnumerable<Type> GetImplementingTypesInEntryAssembly(Type t)
         {
-            var a = new Assembly[]
+            var assemblies = new Assembly[]
                         {
                             Assembly.GetEntryAssembly()
                         };
             // This query is lazy. GetTypes throws ReflectionTypeLoadException if any type cannot
             // load.
-            var q = from x in
-                        (from s in a from x in s.GetTypes() select x)
+            return from x in
+                        (from s in assemblies from x in s.GetTypes() select x)
                     where t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface
                     select x;
-            return q;
         }
 
         public static IEnumerable<Type> GetImplementingTypesInAllAssemblies(Type t)
         {
             // This covers only assemblies already loaded into the domain when it is called.
-            var a = AppDomain.CurrentDomain.GetAssemblies();
-            var q = from x in
-                        (from s in a from x in s.GetTypes() select x)
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
+            return from x in
+                        (from s in assemblies from x in s.GetTypes() select x)
                     where t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface
                     select x;
-            return q;
         }
     }
 }

@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace Tallavel.Agent.Common
 {
     using System;
@@ -75,7 +73,7 @@ namespace Tallavel.Agent.Common
         public static IEnumerable<Group> Captures(this string self, Regex regex)
         {
             // Groups that did not take part in a match are still returned, with an empty Value.
-            return from m in self.Matches(regex) from Group g in m.Groups.Cast<Group>().Skip(1) select g;
+            return from m in self.Matches(regex) from g in m.Groups.Cast<Group>().Skip(1) select g;
         }
 
         // captures all groups, excluding match group zero
@@ -87,7 +85,7 @@ namespace Tallavel.Agent.Common
         // captures all groups, excluding match group zero
         public static IEnumerable<string> CaptureValues(this string self, Regex regex)
         {
-            return from m in self.Matches(regex) from Group g in m.Groups.Cast<Group>().Skip(1) select g.Value;
+            return from m in self.Matches(regex) from g in m.Groups.Cast<Group>().Skip(1) select g.Value;
         }
 
         public static string NamedCaptureValue(this string self, string pattern, string groupName)
@@ -203,8 +201,8 @@ namespace Tallavel.Agent.Common
         public static T FirstCaptureValueAs<T>(this string self, Regex regex)
         {
             // First() throws InvalidOperationException when there is no capture.
-            return (from m in self.Captures(regex).Cast<object>()
-                    select ChangeTypeIncludingNullable(((Group)m).Value, typeof(T))).Cast<T>().First();
+            return (from m in self.Captures(regex)
+                    select ChangeTypeIncludingNullable(m.Value, typeof(T))).Cast<T>().First();
         }
         
         private static object ChangeTypeIncludingNullable(object value, Type targetType)
