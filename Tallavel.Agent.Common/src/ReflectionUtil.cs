@@ -20,9 +20,9 @@ namespace Tallavel.Agent.Common
             // This query is lazy. GetTypes throws ReflectionTypeLoadException if any type cannot
             // load.
             return from x in
-                        (from s in assemblies from x in s.GetTypes() select x)
-                    where t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface
-                    select x;
+                       (from s in assemblies from x in s.GetTypes() select x)
+                   where t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface
+                   select x;
         }
 
         public static IEnumerable<Type> GetImplementingTypesInAllAssemblies(Type t)
@@ -30,9 +30,9 @@ namespace Tallavel.Agent.Common
             // This covers only assemblies already loaded into the domain when it is called.
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             return from x in
-                        (from s in assemblies from x in s.GetTypes() select x)
-                    where t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface
-                    select x;
+                       (from s in assemblies from x in s.GetTypes() select x)
+                   where t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface
+                   select x;
         }
     }
 }

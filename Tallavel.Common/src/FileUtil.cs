@@ -49,9 +49,7 @@ namespace Tallavel.Common {
       var paths = Environment.GetEnvironmentVariable("PATH");
       // Empty segments from doubled or trailing separators combine to the bare name and are
       // checked against the current directory.
-      var paths_split = paths.Split(Path.PathSeparator);
-
-      foreach (var path in paths_split) {
+      foreach (var path in paths.Split(Path.PathSeparator)) {
         // A folder with spaces may stand in quotes.
         string fullPath = Path.Combine(path.Trim('"'), exeName);
         if (File.Exists(fullPath))

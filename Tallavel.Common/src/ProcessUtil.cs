@@ -9,7 +9,6 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading;
 
-using Tallavel.Common;
 using Tallavel.Agent.Common.Security;
 
 namespace Tallavel.Common
@@ -34,20 +33,19 @@ namespace Tallavel.Common
             // "app.exe" and "app" find the same processes.
             foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processName)))
             {
-                var pidentity = Util.GetProcessIdentity(p);
-                if (pidentity != null)
-                   retval[p] = pidentity;
+                var identity = Util.GetProcessIdentity(p);
+                if (identity != null)
+                   retval[p] = identity;
                 LogUtil.TraceFormat(_log, "soft close of process {0}", p.Id);
                 // CloseMainWindow returns false when there is no main window or the message could
                 // not be posted; only then is Kill used.
-                var resp = p.CloseMainWindow();
-                if (!resp)
+                if (!p.CloseMainWindow())
                 {
                     LogUtil.TraceFormat(_log, "hard kill of process {0}", p.Id);
                     p.Kill();
                 }
-                if (pidentity != null )
-                   _log.DebugFormat("stopped process {0} (Id {1}, User {2})", processName, p.Id, pidentity.Name);
+                if (identity != null )
+                   _log.DebugFormat("stopped process {0} (Id {1}, User {2})", processName, p.Id, identity.Name);
                 else
                 {
                    _log.DebugFormat("stopped process {0} (Id {1})", processName, p.Id);
@@ -68,8 +66,7 @@ namespace Tallavel.Common
             foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processName)))
             {
                 LogUtil.TraceFormat(_log, "soft close of process {0}", p.Id);
-                var resp = p.CloseMainWindow();
-                if (!resp)
+                if (!p.CloseMainWindow())
                 {
                     LogUtil.TraceFormat(_log, "hard kill of process {0}", p.Id);
                     p.Kill();
@@ -87,7 +84,6 @@ namespace Tallavel.Common
         public static Process StopProcess(int pid)
         {
             _log.DebugFormat("attempting to stop process with ID {0}", pid);
-            var retval = new List<Process>();
             Process p = null;
             try
             {
@@ -101,14 +97,12 @@ namespace Tallavel.Common
             LogUtil.TraceFormat(_log, "soft close of process {0}", p.Id);
             // The name is read first: a process that has exited has none.
             var name = p.ProcessName;
-            var resp = p.CloseMainWindow();
-            if (!resp)
+            if (!p.CloseMainWindow())
             {
                 LogUtil.TraceFormat(_log, "hard kill of process {0}", p.Id);
                 p.Kill();
             }
             _log.DebugFormat("stopped process {0} (Id {1})", name, p.Id);
-            retval.Add(p);
 
             return p;
         }
@@ -254,9 +248,8 @@ namespace Tallavel.Common
 
             // Lazily evaluated; a process that exits before enumeration yields a null entry
             // instead of being skipped.
-            var retval = from i in pidlist
-                         select FindProcess(i);
-            return retval;
+            return from i in pidlist
+                   select FindProcess(i);
         }
 
         private static string EscapeWql(string value)
@@ -299,8 +292,7 @@ namespace Tallavel.Common
                 // current directory.
                 variationPaths = new[] { fileInfo.FullName };
             }
-            var matchingPath = variationPaths.FirstOrDefault(File.Exists);
-            return matchingPath;
+            return variationPaths.FirstOrDefault(File.Exists);
         }
     }
 }

@@ -6,8 +6,6 @@ using System.Reflection;
 using Microsoft.Win32;
 using System.Threading;
 
-using Tallavel.Common;
-
 namespace Tallavel.Common
 {
     /// <summary>
@@ -38,13 +36,13 @@ namespace Tallavel.Common
             // running one.
             if (Debugger.IsAttached)
                 return;
-            var us = Process.GetCurrentProcess();
-            var p = from process in Process.GetProcessesByName(appName)
-                    where process.Id != us.Id
-                    select process;
-            if (p.Any())
+            var currentProcess = Process.GetCurrentProcess();
+            var duplicates = from process in Process.GetProcessesByName(appName)
+                             where process.Id != currentProcess.Id
+                             select process;
+            if (duplicates.Any())
             {
-                var ids = string.Join(",", (from process in p
+                var ids = string.Join(",", (from process in duplicates
                                             select process.Id.ToString()).ToArray());
                 Console.WriteLine("Found another running processes named {0}", appName);
                 _log.ErrorFormat("{0} is already running; pid(s): {1}", appName, ids);
@@ -67,11 +65,11 @@ namespace Tallavel.Common
         {
             try
             {
-                bool @new;
+                bool createdNew;
                 // The Global prefix makes the mutex visible across sessions, so a second copy in
                 // another session is also detected.
-                _lock = new Mutex(true, @"Global\" + serviceName, out @new);
-                if (!@new)
+                _lock = new Mutex(true, @"Global\" + serviceName, out createdNew);
+                if (!createdNew)
                 {
                    _log.ErrorFormat(@"There is already an instance of {0} running", serviceName);
                    Environment.Exit(-1);
@@ -96,7 +94,7 @@ namespace Tallavel.Common
         /// </summary>
         public static string GetProductUpdateGuid(string displayName)
         {
-            string retVal = null;
+            string productUpdateGuid = null;
 
             try
             {
@@ -116,8 +114,8 @@ namespace Tallavel.Common
                             if (subKey == null) continue;
                             if (displayName == (string)subKey.GetValue("ProductName"))
                             {
-                                retVal = subKeyName;
-                                break;  // stop the loop
+                                productUpdateGuid = subKeyName;
+                                break;
                             }
                         }
                     }
@@ -127,7 +125,7 @@ namespace Tallavel.Common
             {
                _log.WarnFormat("caught exception while locating update guid for Win32_Product: {0}", err);
             }
-            return retVal;
+            return productUpdateGuid;
         }
     }
 }

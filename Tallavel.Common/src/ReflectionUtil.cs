@@ -10,34 +10,29 @@ namespace Tallavel.Common
         public static IEnumerable<Type> GetImplementingTypesInEntryAssembly(Type t)
         {
             // GetEntryAssembly can be null when no managed entry point started the domain.
-            var ass = new[] { Assembly.GetEntryAssembly() };
-            var types = ass.SelectMany(s => s.GetTypes());
-            var implementers = from x in types
-                               where (t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface)
-                               select x;
-
-            return implementers;
+            var assemblies = new[] { Assembly.GetEntryAssembly() };
+            var types = assemblies.SelectMany(s => s.GetTypes());
+            return from x in types
+                   where (t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface)
+                   select x;
         }
 
         public static IEnumerable<Type> GetImplementingTypesInAllAssemblies(Type t)
         {
-            var ass = AppDomain.CurrentDomain.GetAssemblies();
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             // GetTypes throws ReflectionTypeLoadException if any loaded assembly has types that
             // cannot be loaded.
-            var types = ass.SelectMany(s => s.GetTypes());
-            var implementers = from x in types
-                               where (t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface)
-                               select x;
-
-            return implementers;
+            var types = assemblies.SelectMany(s => s.GetTypes());
+            return from x in types
+                   where (t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsInterface)
+                   select x;
         }
 
         public static IEnumerable<PropertyInfo> GetDeclaredProperties(this Type self)
         {
             // DeclaredOnly limits the result to public instance properties declared on this type,
             // excluding inherited ones.
-            var retval = self.GetProperties(BindingFlags.Public|BindingFlags.Instance|BindingFlags.DeclaredOnly);
-            return retval;
+            return self.GetProperties(BindingFlags.Public|BindingFlags.Instance|BindingFlags.DeclaredOnly);
         }
 
         public static IDictionary<string, object> GetDeclaredPropertiesAndValues(this object self)
@@ -53,7 +48,7 @@ namespace Tallavel.Common
         {
             return (from p in self.GetType().GetDeclaredProperties()
                     select new KeyValuePair<string, object>(p.Name, p.GetValue(self, null))).
-                ToDictionary(kv=>kv.Key, kv=>kv.Value==null ? (string)null: kv.Value.ToString());
+                ToDictionary(kv=>kv.Key, kv=>kv.Value==null ? null : kv.Value.ToString());
         }
 
         public static IEnumerable<MethodInfo> GetMethodsBySignature(this Type self, Type returnType, params Type[] argTypes)

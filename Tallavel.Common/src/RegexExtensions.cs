@@ -257,7 +257,7 @@ namespace Tallavel.Common
       var list = new List<List<string>>();
 
       // This variable stores the current partitioned element
-      List<string> curr = null;
+      List<string> current = null;
 
       // Define arrays to avoid multiple evaluation of IEnumerable<T> objects
       var input = self.ToArray();
@@ -266,7 +266,7 @@ namespace Tallavel.Common
       // Loop over all the lines
       for (var i = 0; i < input.Length; i++)
       {
-        bool outStatus = false;
+        bool isPivot = false;
 
         // If a partition is being evaluated type, then use the result of the Regex as the partition test (use as boolean to get to the broke down values)
         if (evaluateType)
@@ -274,30 +274,30 @@ namespace Tallavel.Common
           // With named groups, a pivot line is any line on which some group matched, and its
           // captures become the object's ID fields. partitionNames then has one entry per
           // partition, in the same order as list.
-          var outVal = input[i].NamedCaptureValues(partition);
-          if (outVal != null)
+          var pivotValues = input[i].NamedCaptureValues(partition);
+          if (pivotValues != null)
           {
-            outStatus = true;
-            partitionNames.Add(outVal);
+            isPivot = true;
+            partitionNames.Add(pivotValues);
           }
         }
         else
         {
           // Otherwise, only get a boolean result
-          outStatus = partition.IsMatch(input[i]);
+          isPivot = partition.IsMatch(input[i]);
         }
 
         // If the line starts a new partition, create a new element
-        if (outStatus)
+        if (isPivot)
         {
-          curr = new List<string>();
-          list.Add(curr);
+          current = new List<string>();
+          list.Add(current);
         }
           // Otherwise, append the current input line into the partition
         else
         {
-          if (curr != null)
-            curr.Add(input[i]);
+          if (current != null)
+            current.Add(input[i]);
         }
       }
 
@@ -352,20 +352,20 @@ namespace Tallavel.Common
       var lines = self.ToArray();
       var bag = new Dictionary<string, string>();
 
-      foreach (var er in regexes)
+      foreach (var regex in regexes)
       {
         // Drops numbered groups such as "0" and "1"; a name such as "ip4" is kept.
-        var ests = er.GetGroupNames().Where(s => !number.IsMatch(s)).ToArray();
-        var el = lines.FirstOrDefault(s => er.IsMatch(s));
+        var groupNames = regex.GetGroupNames().Where(s => !number.IsMatch(s)).ToArray();
+        var line = lines.FirstOrDefault(s => regex.IsMatch(s));
 
-        if (string.IsNullOrEmpty(el))
+        if (string.IsNullOrEmpty(line))
         {
-          foreach (var est in ests) bag[est] = null;
+          foreach (var groupName in groupNames) bag[groupName] = null;
         }
         else
         {
-          var mch = er.Match(el);
-          foreach (var est in ests) bag[est] = mch.Groups[est].Value;
+          var match = regex.Match(line);
+          foreach (var groupName in groupNames) bag[groupName] = match.Groups[groupName].Value;
         }
       }
 

@@ -154,28 +154,28 @@ namespace Tallavel.Common
     /// 1024-byte buffer. Returns null when the key cannot be opened, the data is empty, or the value
     /// is larger than the buffer.
     /// </summary>
-    private static byte[] GetRegistryKey(UIntPtr hive, string keyName, AccessMode keyAccessModeMode, string propertyName)
+    private static byte[] GetRegistryKey(UIntPtr hive, string keyName, AccessMode accessMode, string propertyName)
     {
-      UIntPtr regKeyValueSizeHandle = UIntPtr.Zero;
+      UIntPtr hkey = UIntPtr.Zero;
 
       try
       {
-        var regKeySizeResponse = RegOpenKeyEx(
+        var rValue = RegOpenKeyEx(
           hive,
           keyName,
           0,
-          (int) AccessMode.QueryValue | (ushort) keyAccessModeMode,
-          out regKeyValueSizeHandle);
+          (int) AccessMode.QueryValue | (int) accessMode,
+          out hkey);
 
-        if (regKeySizeResponse != 0)
+        if (rValue != 0)
         {
           return null;
         }
 
-        uint pcbData = 0u;
+        uint dataType = 0u;
         uint pcbDataLength = 1024u;
         var bData = new byte[pcbDataLength];
-        RegQueryValueEx(regKeyValueSizeHandle, propertyName, 0, ref pcbData, bData, ref pcbDataLength);
+        RegQueryValueEx(hkey, propertyName, 0, ref dataType, bData, ref pcbDataLength);
 
         // RegQueryValueEx rewrites pcbDataLength with the value's size. A value larger than the
         // buffer is not read.
@@ -190,8 +190,8 @@ namespace Tallavel.Common
       }
       finally
       {
-        if (regKeyValueSizeHandle != UIntPtr.Zero)
-          RegCloseKey(regKeyValueSizeHandle);
+        if (hkey != UIntPtr.Zero)
+          RegCloseKey(hkey);
       }
     }
 
@@ -342,10 +342,10 @@ namespace Tallavel.Common
           string valueName = kv.Key;
           RegistryValueKind type = kv.Value;
 
-          uint pcbData = 0; // stays as 0 if no data
+          uint dataType = 0; // stays as 0 if no data
           uint pcbDataLength = 1024u;
           byte[] bData = new byte[pcbDataLength];
-          RegQueryValueEx(hkey, valueName, 0, ref pcbData, bData, ref pcbDataLength);
+          RegQueryValueEx(hkey, valueName, 0, ref dataType, bData, ref pcbDataLength);
 
           if (pcbDataLength > 0 && pcbDataLength <= 1024)
           {
@@ -394,15 +394,15 @@ namespace Tallavel.Common
     {
       foreach (string regkey in _regkeys)
       {
-        var localMachine = Registry.LocalMachine.OpenSubKey(regkey);
+        var uninstallKey = Registry.LocalMachine.OpenSubKey(regkey);
         try
         {
-          if (localMachine == null)
+          if (uninstallKey == null)
           {
             continue;
           }
 
-          string[] entries = localMachine.GetSubKeyNames();
+          string[] entries = uninstallKey.GetSubKeyNames();
           if (entries.Length == 0)
           {
             continue;
@@ -412,7 +412,7 @@ namespace Tallavel.Common
           {
             // Opening with write access means entries the process cannot write come back null or
             // throw, depending on access rights. Null entries are skipped.
-            RegistryKey entry = localMachine.OpenSubKey(keyname, true);
+            RegistryKey entry = uninstallKey.OpenSubKey(keyname, true);
             if (entry == null)
             {
             }
@@ -428,8 +428,8 @@ namespace Tallavel.Common
         }
         finally
         {
-          if (localMachine != null)
-            localMachine.Dispose();
+          if (uninstallKey != null)
+            uninstallKey.Dispose();
         }
       }
 

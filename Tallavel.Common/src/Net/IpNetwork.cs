@@ -47,11 +47,11 @@ namespace Tallavel.Common.Net {
       if (!(obj is IpNetwork))
         return false;
 
-      var addr = (IpNetwork)obj;
+      var other = (IpNetwork)obj;
       // If this address is null but the other is not, IpAddress.Equals throws a
       // NullReferenceException.
-      if ((IpAddress == null && addr.IpAddress == null) || IpAddress.Equals(addr.IpAddress)) {
-        if (MaskLength == addr.MaskLength)
+      if ((IpAddress == null && other.IpAddress == null) || IpAddress.Equals(other.IpAddress)) {
+        if (MaskLength == other.MaskLength)
           return true;
       }
       return false;
@@ -112,11 +112,11 @@ namespace Tallavel.Common.Net {
         // The 32-bit mask for the prefix, for example /24 gives 0xFFFFFF00 and /0 gives zero; the
         // shifts are done on a long, since a uint shift by 32 would shift by 0.
         long mask = (uint)((long)uint.MaxValue >> DefaultNetworkLength - _maskLength << (DefaultNetworkLength - _maskLength));
-        long test = IpAddress.ToComparable() & mask;
+        long network = IpAddress.ToComparable() & mask;
 
-        return (test == 0)
+        return (network == 0)
           ? IPAddress.Any
-          : new IPAddress(test.ReverseIpAddressLong());
+          : new IPAddress(network.ReverseIpAddressLong());
       }
     }
 
@@ -169,12 +169,9 @@ namespace Tallavel.Common.Net {
       // For /24 this is 2^8 = 256. An IPv6 address or a prefix below /2 overflows the Int32
       // cast.
       var total = (Int32)Math.Pow(2, MaximumBitmaskLength - MaskLength);
-      var current = Network;
       for (var i = 0; i < total; i++) {
         // Offsets count from the network address and run from 0 to total - 1.
-        current = Network.GenerateIpAddressAtOffset(i);
-
-        yield return current;
+        yield return Network.GenerateIpAddressAtOffset(i);
       }
     }
 
