@@ -17,10 +17,9 @@ namespace Tallavel.Agent.Tray
             Application.SetCompatibleTextRenderingDefault(false);
 
             Tray tray = new Tray();
-            AppDomain currentDomain = AppDomain.CurrentDomain;
             // Subscribed after the Tray constructor runs, so exceptions thrown there are not
             // logged by this handler.
-            currentDomain.UnhandledException += Tray.LastResortHandler;
+            AppDomain.CurrentDomain.UnhandledException += Tray.LastResortHandler;
             Application.Run(tray);
         }
     }

@@ -34,8 +34,6 @@ namespace Tallavel.Agent.Tray
         {
             base.Uninstall(savedState);
 
-            // GetFiles and GetDirectories return full paths. Path.Combine returns a rooted second
-            // argument unchanged, so these combines are no-ops.
             string[] files = Directory.GetFiles(Tallavel.Agent.Common.Project.Directory);
             foreach (string file in files)
             {
@@ -43,7 +41,7 @@ namespace Tallavel.Agent.Tray
                 // continues with the rest. The directory itself is kept.
                 try
                 {
-                    File.Delete(Path.Combine(Tallavel.Agent.Common.Project.Directory, file));
+                    File.Delete(file);
                 }
                 catch { }
             }
@@ -52,7 +50,7 @@ namespace Tallavel.Agent.Tray
             {
                 try
                 {
-                    Directory.Delete(Path.Combine(Tallavel.Agent.Common.Project.Directory, folder), true);
+                    Directory.Delete(folder, true);
                 }
                 catch { }
             }

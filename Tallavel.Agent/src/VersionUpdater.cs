@@ -139,9 +139,9 @@ namespace Tallavel.Agent
         /// </summary>
         internal static void StopProcess(string processName)
         {
-            Dictionary<Process, WindowsIdentity> dict = ProcessUtil.StopProcess(processName);
-            foreach (Process process in dict.Keys)
-                _processToUser[process.ProcessName] = dict[process];
+            Dictionary<Process, WindowsIdentity> identities = ProcessUtil.StopProcess(processName);
+            foreach (Process process in identities.Keys)
+                _processToUser[process.ProcessName] = identities[process];
         }
 
         /// <summary>
